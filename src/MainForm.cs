@@ -123,7 +123,7 @@ internal sealed class MainForm : Form
     static TableLayoutPanel Group(string title)
     {
         var gb = new GroupBox { Text = title, Dock = DockStyle.Top, AutoSize = true, Padding = new(8, 4, 8, 6) };
-        var t = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, AutoSize = true };
+        var t = new TableLayoutPanel { Dock = DockStyle.Top, ColumnCount = 3, AutoSize = true };
         t.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
         t.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         t.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));

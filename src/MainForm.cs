@@ -116,8 +116,9 @@ internal sealed class MainForm : Form
         root.Controls.Add(_log);
 
         AcceptButton = _install;
-        // Closing the window during a run needs confirmation. Declining keeps the form open.
-        FormClosing += (_, e) => { if (_running && !ConfirmStop()) e.Cancel = true; };
+        // Closing the window during a run needs confirmation. Declining keeps the form open;
+        // confirming stops the run as Cancel does.
+        FormClosing += (_, e) => { if (_running && !ConfirmStop()) e.Cancel = true; else if (_running) Stop(); };
     }
 
     static TableLayoutPanel Group(string title)
@@ -509,7 +510,11 @@ internal sealed class MainForm : Form
     void OnCancel()
     {
         if (!_running) { Close(); return; }
-        if (!ConfirmStop()) return;
+        if (ConfirmStop()) Stop();
+    }
+
+    void Stop()
+    {
         _cancelRequested = true;
         // Kill can throw if the process has already exited, and that is ignored.
         try { _proc?.Kill(entireProcessTree: true); } catch { }

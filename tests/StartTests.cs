@@ -22,4 +22,20 @@ public class StartTests
         Assert.Contains("Python", Reach.Get<Label>(form, "_pyLabel").Text);
         Assert.Contains("CPU:", Reach.Get<Label>(form, "_cpuLabel").Text);
     }
+
+    [Fact]
+    public void ShowAndHideDetailsToggleTheLog()
+    {
+        using var form = new MainForm(null, null);
+        form.Show();
+        var toggle = Reach.Get<Button>(form, "_logToggle");
+        var log = Reach.Get<TextBox>(form, "_log");
+
+        toggle.PerformClick();
+        Assert.True(log.Visible);
+        Assert.Equal(Strings.HideLog, toggle.Text);
+        toggle.PerformClick();
+        Assert.False(log.Visible);
+        Assert.Equal(Strings.ShowLog, toggle.Text);
+    }
 }

@@ -1,44 +1,10 @@
 namespace ICOSetup.Tests;
 
 /// <summary>
-/// Toolchain through the stand-ins of stubs/. Under Mono, Program Files (x86) is "", so Toolchain
-/// finds the Visual Studio Installer in the working directory, and LocalApplicationData is
-/// $XDG_DATA_HOME.
+/// Toolchain through the stand-ins of stubs/.
 /// </summary>
-public class ToolchainTests : IDisposable
+public class ToolchainTests : StandIns
 {
-    internal static readonly string Stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "stubs"));
-    readonly string _cwd = Environment.CurrentDirectory, _path = Environment.GetEnvironmentVariable("PATH")!;
-    readonly string _dir = Reach.TempDir();
-
-    public ToolchainTests()
-    {
-        var installer = Path.Combine(_dir, "Microsoft Visual Studio", "Installer");
-        Directory.CreateDirectory(installer);
-        foreach (var exe in new[] { "vswhere.exe", "setup.exe" })
-            File.Copy(Path.Combine(Stubs, "Microsoft Visual Studio", "Installer", exe), Path.Combine(installer, exe));
-        Environment.CurrentDirectory = _dir;
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dir);
-        UsePath(Path.Combine(Stubs, "bin"), Path.Combine(Stubs, "python"), _path);
-    }
-
-    public void Dispose()
-    {
-        Environment.CurrentDirectory = _cwd;
-        Environment.SetEnvironmentVariable("PATH", _path);
-    }
-
-    static void UsePath(params string[] dirs) => Environment.SetEnvironmentVariable("PATH", string.Join(":", dirs));
-
-    string Installation(params string[] components)
-    {
-        var path = Path.Combine(_dir, "Microsoft Visual Studio", "2022", "Community");
-        Directory.CreateDirectory(path);
-        File.WriteAllText(Path.Combine(path, "version.txt"), "17.14.0\n");
-        File.WriteAllLines(Path.Combine(path, "components.txt"), components);
-        return path;
-    }
-
     [Fact]
     public void FindVsTellsNoneIncompleteAndComplete()
     {
@@ -72,7 +38,7 @@ public class ToolchainTests : IDisposable
         Assert.Null(Toolchain.FindPython());
         Assert.Equal(0, Toolchain.RunVisible("winget", Toolchain.WingetPythonArgs()));
         var py = Toolchain.FindPython()!;
-        Assert.Equal(Path.Combine(_dir, "Programs", "Python", "Python312", "python.exe"), py.Exe);
+        Assert.Equal(Path.Combine(Dir, "Programs", "Python", "Python312", "python.exe"), py.Exe);
         Assert.Matches(@"^3\.\d+$", py.Version);
     }
 

@@ -72,7 +72,6 @@ public class InstallTests : StandIns
         Box("_game").Text = Dir;
         Assert.Equal(Strings.ErrGameNotIco, Validate());
         Box("_game").Text = _disc;
-        var rpcs3 = Box("_rpcs3").Text;
         Box("_rpcs3").Text = "";
         Assert.Equal(Strings.ErrRpcs3, Validate());
         Reach.Get<RadioButton>(_form, "_manual").Checked = true;

@@ -23,7 +23,7 @@ internal sealed class MainForm : Form
     Toolchain.PyInfo? _py;
     string _installDir = "";
     int stepIndex, stepCount = 1;
-    StreamWriter? _logFile;
+    TextWriter? _logFile;
 
     public MainForm(string? source, string? ps3recomp)
     {
@@ -300,7 +300,8 @@ internal sealed class MainForm : Form
             Directory.CreateDirectory(Path.Combine(_installDir, "logs"));
             // The log file is created only after validation, inside the install folder, and is
             // overwritten on each run.
-            _logFile = new StreamWriter(Path.Combine(_installDir, "logs", "install.log"), false, Encoding.UTF8) { AutoFlush = true };
+            // Synchronized, because the stdout and stderr callbacks log from two threads at once.
+            _logFile = TextWriter.Synchronized(new StreamWriter(Path.Combine(_installDir, "logs", "install.log"), false, Encoding.UTF8) { AutoFlush = true });
             Log($"{Strings.Title} {Version} — {DateTime.Now:yyyy-MM-dd HH:mm:ss}");
             code = await Task.Run(RunAll);
         }

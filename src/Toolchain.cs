@@ -141,6 +141,8 @@ static class Toolchain
         {
             // Only stdout is returned; stderr is redirected to keep it off any console.
             var psi = new ProcessStartInfo(exe) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true, StandardOutputEncoding = System.Text.Encoding.UTF8 };
+            // Redirected Python writes in the ANSI code page unless told to match the UTF-8 read here.
+            psi.Environment["PYTHONIOENCODING"] = "utf-8";
             foreach (var a in args) psi.ArgumentList.Add(a);
             using var p = Process.Start(psi)!;
             // Reads to end before waiting, so a full pipe cannot block the child; the 15 s wait

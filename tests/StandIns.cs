@@ -26,6 +26,7 @@ public abstract class StandIns : IDisposable
     {
         Environment.CurrentDirectory = _cwd;
         Environment.SetEnvironmentVariable("PATH", SavedPath);
+        Environment.SetEnvironmentVariable("PYTHONIOENCODING", null);
     }
 
     protected static void UsePath(params string[] dirs) => Environment.SetEnvironmentVariable("PATH", string.Join(":", dirs));

@@ -40,6 +40,14 @@ public class ToolchainTests : StandIns
         var py = Toolchain.FindPython()!;
         Assert.Equal(Path.Combine(Dir, "Programs", "Python", "Python312", "python.exe"), py.Exe);
         Assert.Matches(@"^3\.\d+$", py.Version);
+
+        // Under a profile with non-ASCII letters, where redirected Python writes the ANSI code page.
+        var profile = Path.Combine(Dir, "Jürgen");
+        Directory.CreateDirectory(profile);
+        File.Copy(Path.Combine(Stubs, "python", "py"), Path.Combine(profile, "python"));
+        UsePath(profile, "/usr/bin", "/bin");
+        Environment.SetEnvironmentVariable("PYTHONIOENCODING", "cp1252");
+        Assert.Equal(Path.Combine(profile, "python"), Toolchain.FindPython()!.Exe);
     }
 
     [Fact]

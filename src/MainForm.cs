@@ -118,7 +118,7 @@ internal sealed class MainForm : Form
         AcceptButton = _install;
         // Closing the window during a run needs confirmation. Declining keeps the form open;
         // confirming stops the run as Cancel does.
-        FormClosing += (_, e) => { if (_running && !ConfirmStop()) e.Cancel = true; else if (_running) Stop(); };
+        FormClosing += (_, e) => { if (!_running) return; if (ConfirmStop()) Stop(); else e.Cancel = true; };
     }
 
     static TableLayoutPanel Group(string title)

@@ -9,7 +9,7 @@ static class Program
     [STAThread]
     static void Main(string[] args)
     {
-        string? source = null, rpcs3 = null;
+        string? source = null, ps3recomp = null;
         // Only flag/value pairs are read; a flag in the last slot has no value and is ignored.
         // Unknown arguments are skipped one at a time.
         for (int i = 0; i + 1 < args.Length; i++)
@@ -17,10 +17,10 @@ static class Program
             // The value is consumed here, so the loop resumes after it. Paths become absolute
             // before the form sees them.
             if (args[i] == "--source") source = Path.GetFullPath(args[++i]);
-            else if (args[i] == "--ps3recomp") rpcs3 = Path.GetFullPath(args[++i]);
+            else if (args[i] == "--ps3recomp") ps3recomp = Path.GetFullPath(args[++i]);
         }
         ApplicationConfiguration.Initialize();
-        Application.Run(new MainForm(source, rpcs3));
+        Application.Run(new MainForm(source, ps3recomp));
     }
 }
 

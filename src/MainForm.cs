@@ -271,13 +271,13 @@ internal sealed class MainForm : Form
         if (_vs?.Complete != true || _py == null) return Strings.ErrTools;
         // This is the required free space in GiB. Copying the game needs 2 GiB more than linking
         // it by junction.
-        var gib = (_copy.Checked ? 5 : 3);
+        var gib = _copy.Checked ? 5 : 3;
         try
         {
             var drive = new DriveInfo(Path.GetPathRoot(dest)!);
             // The free-space check is skipped if the drive cannot be queried, for example an
             // invalid root or a network path.
-            if (drive.AvailableFreeSpace < (long)gib * (1L << 30)) return Strings.ErrSpace(gib);
+            if (drive.AvailableFreeSpace < gib * (1L << 30)) return Strings.ErrSpace(gib);
         }
         catch { }
         // _installDir is set only when every check passes, and RunAll relies on it.
